@@ -28,21 +28,31 @@ namespace CyviTra.Tests {
         public static void Fresh() {
             Temp = Path.Combine(Path.GetTempPath(), "nordadex-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp); Data = Path.Combine(Temp, "NordadexApkPlayer");
-            Messages.Clear(); Reply = DialogResult.OK; OnDialog = f => { };
+            Messages.Clear(); Reply = DialogResult.OK; OnDialog = Dismiss; Environment.SetEnvironmentVariable("ANDROID_HOME", null);
+        }
+
+        /// <summary>
+        /// One UI thread serves every test: Mono's WinForms loses await continuations after a modal
+        /// dialog on a second UI thread.
+        /// </summary>
+        static readonly Form host = Host();
+        static Form Host() {
+            Form h = null; var ready = new ManualResetEvent(false);
+            var thread = new Thread(() => { h = new Form { ShowInTaskbar = false, Opacity = 0 }; h.Load += (s, e) => ready.Set(); Application.Run(h); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.WaitOne(); return h;
         }
 
         public static void Run(Func<Player, Task> script, bool automatic = false, params string[] files) {
-            Exception error = null;
-            var thread = new Thread(() => {
+            Exception error = null; var done = new ManualResetEvent(false);
+            host.BeginInvoke((Action)(() => {
                 var form = new Player(automatic); var seen = new HashSet<Form>();
                 foreach (var f in files) Field<Queue<string>>(form, "pending").Enqueue(f);
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f != form && f.Visible && seen.Add(f)) form.BeginInvoke((Action)(() => Answer(f))); };
-                form.Shown += async (s, e) => { timer.Start(); try { await Idle(form); await script(form); await Idle(form); } catch (Exception ex) { error = ex; } timer.Stop(); form.Close(); };
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
-            if (!thread.Join(TimeSpan.FromMinutes(4))) throw new TimeoutException("window did not finish");
+                timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f != form && f != host && f.Visible && seen.Add(f)) form.BeginInvoke((Action)(() => Answer(f))); };
+                timer.Start(); form.Shown += async (s, e) => { try { await Idle(form); await script(form); await Idle(form); } catch (Exception ex) { error = ex; } timer.Dispose(); form.Close(); done.Set(); };
+                form.Show();
+            }));
+            if (!done.WaitOne(TimeSpan.FromMinutes(4))) throw new TimeoutException("window did not finish");
             if (error != null) throw error;
         }
         static void Answer(Form f) {
@@ -50,6 +60,9 @@ namespace CyviTra.Tests {
             if (text == null) { OnDialog(f); return; }
             Messages.Add((string)text.GetValue(f)); f.DialogResult = Reply;
         }
+
+        /// <summary>Closes a dialog, again until it is gone (the setup window closes itself once cancelled).</summary>
+        public static async void Dismiss(Form f) { while (f.Visible) { f.Close(); await Task.Delay(300); } }
 
         public static async Task Until(Func<bool> done, int seconds = 60) {
             for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(100))
@@ -64,15 +77,34 @@ namespace CyviTra.Tests {
         /// <summary>Clicks a button and waits for the guarded operation it starts.</summary>
         public static async Task Do(Player p, string button) { Click(p, button); await Task.Delay(200); await Idle(p); }
 
-        /// <summary>An APK whose binary manifest Debian's aapt makes (UTF-16 pool), with extra entries.</summary>
+        /// <summary>
+        /// An APK with the given entries; with a package, its binary manifest is made by Debian's
+        /// aapt (UTF-16 pool).
+        /// </summary>
         public static string Apk(string name, string package, params (string path, byte[] data)[] entries) {
-            var dir = Path.Combine(Temp, "apk-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "AndroidManifest.xml"), "<manifest package=\"" + package + "\"><application/></manifest>");
-            var apk = Path.Combine(Temp, name);
-            var r = Process.Start(new ProcessStartInfo("aapt", "package -f -M AndroidManifest.xml -F " + Core.Quote(apk)) { WorkingDirectory = dir, UseShellExecute = false });
-            r.WaitForExit(); if (r.ExitCode != 0) throw new Exception("aapt failed");
-            using (var z = ZipFile.Open(apk, ZipArchiveMode.Update)) foreach (var e in entries) using (var s = z.CreateEntry(e.path).Open()) s.Write(e.data, 0, e.data.Length);
+            var apk = Path.Combine(Temp, name); Directory.CreateDirectory(Temp);
+            if (package != null) {
+                var dir = Path.Combine(Temp, "apk-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "AndroidManifest.xml"), "<manifest package=\"" + package + "\"><application/></manifest>");
+                var r = Process.Start(new ProcessStartInfo("aapt", "package -f -M AndroidManifest.xml -F " + Core.Quote(apk)) { WorkingDirectory = dir, UseShellExecute = false });
+                r.WaitForExit(); if (r.ExitCode != 0) throw new Exception("aapt failed");
+            }
+            using (var z = ZipFile.Open(apk, File.Exists(apk) ? ZipArchiveMode.Update : ZipArchiveMode.Create)) foreach (var e in entries) using (var s = z.CreateEntry(e.path).Open()) s.Write(e.data, 0, e.data.Length);
             return apk;
+        }
+        /// <summary>A binary manifest with a UTF-8 string pool: the manifest element and its package attribute.</summary>
+        public static byte[] Manifest(string package) {
+            var strings = new[] { "manifest", "package", package }; var pool = new MemoryStream(); var offsets = new List<int>();
+            foreach (var s in strings) { offsets.Add((int)pool.Length); var b = Encoding.UTF8.GetBytes(s); pool.WriteByte((byte)s.Length); pool.WriteByte((byte)b.Length); pool.Write(b, 0, b.Length); pool.WriteByte(0); }
+            while (pool.Length % 4 != 0) pool.WriteByte(0);
+            var ms = new MemoryStream(); var w = new BinaryWriter(ms); int poolSize = 28 + 4 * strings.Length + (int)pool.Length;
+            w.Write((ushort)3); w.Write((ushort)8); w.Write(8 + poolSize + 56);
+            w.Write((ushort)1); w.Write((ushort)28); w.Write(poolSize); w.Write(strings.Length); w.Write(0); w.Write(0x100); w.Write(28 + 4 * strings.Length); w.Write(0);
+            foreach (var o in offsets) w.Write(o); w.Write(pool.ToArray());
+            w.Write((ushort)0x102); w.Write((ushort)16); w.Write(56); w.Write(1); w.Write(-1); w.Write(-1); w.Write(0);
+            foreach (ushort v in new ushort[] { 20, 20, 1, 0, 0, 0 }) w.Write(v);
+            w.Write(-1); w.Write(1); w.Write(2); w.Write((ushort)8); w.Write((byte)0); w.Write((byte)3); w.Write(2);
+            return ms.ToArray();
         }
         public static byte[] Text(string s) { return Encoding.UTF8.GetBytes(s); }
     }
