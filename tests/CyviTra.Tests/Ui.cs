@@ -49,7 +49,7 @@ namespace CyviTra.Tests {
                 foreach (var f in files) Field<Queue<string>>(form, "pending").Enqueue(f);
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f != form && f != host && f.Visible && seen.Add(f)) form.BeginInvoke((Action)(() => Answer(f))); };
-                timer.Start(); form.Shown += async (s, e) => { try { await Idle(form); await script(form); await Idle(form); } catch (Exception ex) { error = ex; } timer.Dispose(); form.Close(); done.Set(); };
+                timer.Start(); form.Shown += async (s, e) => { try { await Idle(form); await script(form); await Idle(form); } catch (Exception ex) { error = ex; } timer.Dispose(); foreach (var g in Field<Dictionary<string, Process>>(form, "nativeGames").Values) try { g.Kill(); } catch { } form.Close(); done.Set(); };
                 form.Show();
             }));
             if (!done.WaitOne(TimeSpan.FromMinutes(4))) throw new TimeoutException("window did not finish");
@@ -105,6 +105,24 @@ namespace CyviTra.Tests {
             foreach (ushort v in new ushort[] { 20, 20, 1, 0, 0, 0 }) w.Write(v);
             w.Write(-1); w.Write(1); w.Write(2); w.Write((ushort)8); w.Write((byte)0); w.Write((byte)3); w.Write(2);
             return ms.ToArray();
+        }
+        /// <summary>Puts the engine stand-in where PrepareEngine would have extracted the engine.</summary>
+        public static void Engine() {
+            var engine = new NativeRuntime(Path.Combine(Data, "windows-runtime")).Engine; Directory.CreateDirectory(Path.GetDirectoryName(engine));
+            File.Copy(Path.Combine(Stubs, Path.GetFileName(engine)), engine, true); using (var f = File.OpenWrite(engine)) f.SetLength(180858888L);
+        }
+        /// <summary>project.binary (ECFG) with the given settings.</summary>
+        public static byte[] Ecfg(params (string name, byte[] value)[] settings) {
+            var ms = new MemoryStream(); var w = new BinaryWriter(ms); w.Write(0x47464345u); w.Write(settings.Length);
+            foreach (var s in settings) { var n = Encoding.UTF8.GetBytes(s.name); w.Write(n.Length); w.Write(n); w.Write(s.value.Length); w.Write(s.value); }
+            return ms.ToArray();
+        }
+        public static byte[] Pack(params uint[] header) { var b = new byte[32]; for (int i = 0; i < header.Length; i++) BitConverter.GetBytes(header[i]).CopyTo(b, i * 4); return b; }
+        public static readonly (string, byte[]) MainScene = ("application/run/main_scene", Text("res://main.tscn"));
+        /// <summary>A Godot 4.7 game APK: project settings, a 4.7.2 pack, a few assets and the files that stay out.</summary>
+        public static string GodotApk(string name, string package, byte[] project, uint minor = 7) {
+            return Apk(name, package, ("assets/project.binary", project), ("assets/assets.sparsepck", Pack(0x43504447, 4, 4, minor, 2)),
+                ("assets/main.tscn", Text("[gd_scene]")), ("assets/levels/one.tscn", Text("[gd_scene]")), ("assets/_cl_", Text("x")), ("assets/dexopt/baseline.prof", Text("x")));
         }
         public static byte[] Text(string s) { return Encoding.UTF8.GetBytes(s); }
     }
