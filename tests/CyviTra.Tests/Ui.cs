@@ -106,6 +106,20 @@ namespace CyviTra.Tests {
             w.Write(-1); w.Write(1); w.Write(2); w.Write((ushort)8); w.Write((byte)0); w.Write((byte)3); w.Write(2);
             return ms.ToArray();
         }
+        /// <summary>A copy of the stand-in Android SDK (build/android-sdk) as ANDROID_HOME, with its AVD and a device state of this test's own.</summary>
+        public static string Sdk() {
+            var sdk = Path.Combine(Temp, "sdk");
+            foreach (var f in Directory.GetFiles(Path.Combine(Repo, "build", "android-sdk"), "*", SearchOption.AllDirectories)) { var to = sdk + f.Substring(Path.Combine(Repo, "build", "android-sdk").Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+            Environment.SetEnvironmentVariable("ANDROID_HOME", sdk); Environment.SetEnvironmentVariable("ANDROID_AVD_HOME", Path.Combine(sdk, "avd"));
+            Environment.SetEnvironmentVariable("ANDROID_STANDIN_STATE", Path.Combine(Temp, "state")); return sdk;
+        }
+        public static readonly (string, byte[])[] Signed = { ("META-INF/CERT.SF", Text("x")), ("META-INF/CERT.RSA", Text("x")) };
+        /// <summary>Ends, by id, every stand-in process that this test started (their command lines name its folder).</summary>
+        public static void EndStandIns() {
+            foreach (var d in Directory.GetDirectories("/proc")) try { int id; if (int.TryParse(Path.GetFileName(d), out id) && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Temp)) Process.GetProcessById(id).Kill(); } catch { }
+        }
+        public static bool Running(string name) { return Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Path.Combine(Temp, "sdk", name)); } catch { return false; } }); }
+
         /// <summary>Puts the engine stand-in where PrepareEngine would have extracted the engine.</summary>
         public static void Engine() {
             var engine = new NativeRuntime(Path.Combine(Data, "windows-runtime")).Engine; Directory.CreateDirectory(Path.GetDirectoryName(engine));
