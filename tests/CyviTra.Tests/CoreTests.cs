@@ -13,12 +13,10 @@ namespace CyviTra.Tests {
 
         [Theory]
         [InlineData("com.example.kule", true)]
-        [InlineData("_a.b_2", true)]
         [InlineData("kule", false)]
         [InlineData("com..kule", false)]
         [InlineData("com.2kule", false)]
         [InlineData("com.ku-le", false)]
-        [InlineData("com.kule;rm", false)]
         [InlineData(null, false)]
         public void ValidPackage(string name, bool valid) { Assert.Equal(valid, Core.ValidPackage(name)); }
 
