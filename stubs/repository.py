@@ -68,6 +68,8 @@ def setup():
     if not os.path.exists(trusted) or open(trusted, "rb").read() != open(ca, "rb").read():
         shutil.copy(ca, trusted)
         subprocess.run(["update-ca-certificates"], check=True, capture_output=True)
+        # Mono's own store: its update hook misses a certificate replaced under the same name.
+        subprocess.run(["cert-sync", "--quiet", "/etc/ssl/certs/ca-certificates.crt"], check=True, capture_output=True)
     hosts = open("/etc/hosts").read()
     if "127.0.0.1 dl.google.com" not in hosts:
         open("/etc/hosts", "a").write("127.0.0.1 dl.google.com\n")

@@ -19,12 +19,14 @@ namespace CyviTra.Tests {
             var queue = new Queue<string>(answers); shown.Clear();
             Ui.OnDialog = async f => {
                 if (f.Text.StartsWith("Android")) { Ui.Click(f, "Android'i hazırla / aç"); return; }
-                var labels = Ui.All(f).Where(c => c is Label || c is TextBox);
-                await Ui.Until(() => Ui.All(f).OfType<Button>().Any(b => b.Text == "Lisansı kabul et ve kur"));
-                shown.Add(string.Join("\n", labels.Select(c => c.Text)) + (Directory.Exists(Runtime("cache")) ? "\ndownloaded" : ""));
-                var answer = queue.Dequeue();
-                if (answer == "close") f.Close(); else Ui.Click(f, answer == "accept" ? "Lisansı kabul et ve kur" : "İptal");
-                await Ui.Until(() => !f.Visible || Ui.All(f).OfType<Button>().Any(b => b.Text == "Kapat"));
+                var labels = Ui.All(f).Where(c => c is Label || c is TextBox); Func<string, bool> has = t => Ui.All(f).OfType<Button>().Any(b => b.Text == t);
+                await Ui.Until(() => has("Lisansı kabul et ve kur") || has("Kapat"));
+                if (has("Lisansı kabul et ve kur")) {
+                    shown.Add(string.Join("\n", labels.Select(c => c.Text)) + (Directory.Exists(Runtime("cache")) ? "\ndownloaded" : ""));
+                    var answer = queue.Dequeue();
+                    if (answer == "close") f.Close(); else Ui.Click(f, answer == "accept" ? "Lisansı kabul et ve kur" : "İptal");
+                    await Ui.Until(() => !f.Visible || has("Kapat"));
+                }
                 if (f.Visible) { shown.Add(string.Join("\n", labels.Select(c => c.Text))); Ui.Click(f, "Kapat"); }
             };
         }
