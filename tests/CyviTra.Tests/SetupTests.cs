@@ -105,7 +105,7 @@ namespace CyviTra.Tests {
         }
 
         [Fact]
-        public void VerifyExtractInstallAndAvdRules() {
+        public async System.Threading.Tasks.Task VerifyExtractInstallAndAvdRules() {
             var setup = new RuntimeSetup(Path.Combine(Ui.Temp, "rt")); var file = Path.Combine(Ui.Temp, "f.zip"); File.WriteAllText(file, "payload");
             var p = new SdkPackage { Size = 7, Sha1 = "a4e2e9b8e8b2f28c6c8d2f7e3e10d3f5b2b1f3d2", Folder = "platform-tools", Required = "adb.exe", License = "L" };
             Assert.False(RuntimeSetup.Verify(file, p));
@@ -118,7 +118,7 @@ namespace CyviTra.Tests {
             Directory.CreateDirectory(Path.Combine(setup.Sdk, "platform-tools")); File.WriteAllText(Path.Combine(setup.Sdk, "platform-tools", "adb.exe"), "");
             File.WriteAllText(Path.Combine(setup.Sdk, "platform-tools", "nordadex-package.sha1"), p.Sha1); p.Url = "https://dl.google.com/android/repository/missing.zip";
             Directory.CreateDirectory(Path.Combine(setup.AvdHome, RuntimeSetup.AvdName + ".avd")); File.WriteAllText(Path.Combine(setup.AvdHome, RuntimeSetup.AvdName + ".avd", "config.ini"), "hw.ramSize=8192\n");
-            setup.Install(new List<SdkPackage> { p }, new Progress<SetupProgress>(), CancellationToken.None).Wait();
+            await setup.Install(new List<SdkPackage> { p }, new Progress<SetupProgress>(), CancellationToken.None);
             Assert.True(File.Exists(Path.Combine(setup.Root, "ready-v2"))); Assert.False(Directory.Exists(Path.Combine(setup.Root, "cache")));
             Assert.Equal("hw.ramSize=8192\n", File.ReadAllText(Path.Combine(setup.AvdHome, RuntimeSetup.AvdName + ".avd", "config.ini")));
             Assert.Contains("target=android-30", File.ReadAllText(Path.Combine(setup.AvdHome, RuntimeSetup.AvdName + ".ini")));

@@ -52,7 +52,7 @@ namespace CyviTra.Tests {
                 timer.Start(); form.Shown += async (s, e) => { try { await Idle(form); await script(form); await Idle(form); } catch (Exception ex) { error = ex; } timer.Dispose(); foreach (var g in Field<Dictionary<string, Process>>(form, "nativeGames").Values) try { g.Kill(); } catch { } form.Close(); done.Set(); };
                 form.Show();
             }));
-            if (!done.WaitOne(TimeSpan.FromMinutes(4))) throw new TimeoutException("window did not finish");
+            if (!done.WaitOne(TimeSpan.FromMinutes(4))) { host.BeginInvoke((Action)(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != host).ToList()) f.Dispose(); })); throw new TimeoutException("window did not finish"); }
             if (error != null) throw error;
         }
         static void Answer(Form f) {

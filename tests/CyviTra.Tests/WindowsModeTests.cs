@@ -97,23 +97,23 @@ namespace CyviTra.Tests {
         [InlineData("assets//etc/x")]
         [InlineData("assets/a\\b")]
         [InlineData("assets/c:x")]
-        public void PrepareGameRefusesUnsafePaths(string entry) {
+        public async System.Threading.Tasks.Task PrepareGameRefusesUnsafePaths(string entry) {
             Ui.Fresh();
             var apk = Ui.Apk("G.apk", null, ("assets/project.binary", Ui.Ecfg(Ui.MainScene)), (entry, Ui.Text("x")));
             var runtime = new NativeRuntime(Path.Combine(Ui.Data, "windows-runtime"));
-            var e = Assert.Throws<AggregateException>(() => runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None).Wait());
-            Assert.Equal("APK içindeki oyun dosyası yolu geçersiz.", e.InnerException.Message);
+            var e = await Assert.ThrowsAsync<Exception>(() => runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None));
+            Assert.Equal("APK içindeki oyun dosyası yolu geçersiz.", e.Message);
             Assert.Empty(Directory.GetFiles(Games, "*", SearchOption.AllDirectories));
         }
 
         [Fact]
-        public void PrepareGameReusesPack() {
+        public async System.Threading.Tasks.Task PrepareGameReusesPack() {
             Ui.Fresh();
             var apk = Ui.GodotApk("Kule.apk", "org.godot.kule", Ui.Ecfg(Ui.MainScene));
             var runtime = new NativeRuntime(Path.Combine(Ui.Data, "windows-runtime"));
-            var pack = runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None).Result;
+            var pack = await runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None);
             File.WriteAllText(pack, "cached");
-            Assert.Equal(pack, runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None).Result);
+            Assert.Equal(pack, await runtime.PrepareGame(apk, "org.godot.kule", CancellationToken.None));
             Assert.Equal("cached", File.ReadAllText(pack));
         }
     }
