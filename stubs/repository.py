@@ -10,6 +10,7 @@ import hashlib, http.server, os, shutil, ssl, subprocess, sys, zipfile
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 BUILD = os.path.join(ROOT, "build")
 SITE = os.path.join(BUILD, "repository")
+REPO = os.path.join(SITE, "android", "repository")
 CA = os.path.join(BUILD, "repository-ca")
 LICENSE = ("Stand-in Android SDK license (NORDADEX test repository). These packages are stand-ins built "
            "from this project's own sources; accepting this text is what installing them requires.")
@@ -17,7 +18,7 @@ LICENSE = ("Stand-in Android SDK license (NORDADEX test repository). These packa
 
 def package(path, name, url, files):
     """Zips files (name in the zip -> file) and returns the remotePackage element for the zip."""
-    zip_path = os.path.join(SITE, "android", "repository", "sys-img/google_apis/" + url if ";" in path else url)
+    zip_path = os.path.join(REPO, "sys-img/google_apis/" + url if ";" in path else url)
     os.makedirs(os.path.dirname(zip_path), exist_ok=True)
     with zipfile.ZipFile(zip_path, "w", zipfile.ZIP_DEFLATED) as z:
         for arcname, source in files.items():
@@ -41,16 +42,14 @@ def listing(tag, packages):
 def build():
     shutil.rmtree(SITE, ignore_errors=True)
     stubs = os.path.join(BUILD, "stubs")
-    repo = os.path.join(SITE, "android", "repository")
-    os.makedirs(os.path.join(repo, "sys-img", "google_apis"))
     tools = package("platform-tools", "Android SDK Platform-Tools (stand-in)", "platform-tools-standin-windows.zip",
                     {"platform-tools/adb.exe": os.path.join(stubs, "adb.exe"), "platform-tools/scrcpy.exe": os.path.join(stubs, "scrcpy.exe")})
     emulator = package("emulator", "Android Emulator (stand-in)", "emulator-standin-windows.zip",
                        {"emulator/emulator.exe": os.path.join(stubs, "emulator.exe")})
     image = package("system-images;android-30;google_apis;x86_64", "Google APIs Intel x86_64 System Image (stand-in)", "x86_64-30-standin.zip",
                     {"x86_64/system.img": os.urandom(3 << 20)})
-    open(os.path.join(repo, "repository2-1.xml"), "w").write(listing("sdk-repository", tools + emulator))
-    open(os.path.join(repo, "sys-img", "google_apis", "sys-img2-1.xml"), "w").write(listing("sdk-sys-img", image))
+    open(os.path.join(REPO, "repository2-1.xml"), "w").write(listing("sdk-repository", tools + emulator))
+    open(os.path.join(REPO, "sys-img", "google_apis", "sys-img2-1.xml"), "w").write(listing("sdk-sys-img", image))
 
 
 def setup():

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CyviTra.Tests {
     public class SetupTests : IDisposable {
-        public SetupTests() { Ui.Fresh(); Environment.SetEnvironmentVariable("ANDROID_STANDIN_STATE", Path.Combine(Ui.Temp, "state")); }
+        public SetupTests() { Ui.Fresh(); }
         public void Dispose() { Ui.EndStandIns(); }
         static string Runtime(string path) { return Path.Combine(Ui.Data, "runtime", path); }
         static readonly List<string> shown = new List<string>();

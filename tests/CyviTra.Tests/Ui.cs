@@ -12,8 +12,8 @@ using System.Windows.Forms;
 
 namespace CyviTra.Tests {
     /// <summary>
-    /// Drives the program's window as Main builds it, on a UI thread of its own, with a fresh data
-    /// folder. Message boxes are recorded and answered with Reply; any other dialog goes to OnDialog.
+    /// Drives the program's window as Main builds it, on the one UI thread of the tests, with a fresh
+    /// data folder and device state. Message boxes are recorded and answered with Reply; any other dialog goes to OnDialog.
     /// </summary>
     public static class Ui {
         public static readonly string Repo = Up(AppDomain.CurrentDomain.BaseDirectory);
@@ -24,11 +24,12 @@ namespace CyviTra.Tests {
         public static Action<Form> OnDialog = f => { };
         static string Up(string d) { while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/')); return d; }
 
-        /// <summary>A new data folder (XDG_DATA_HOME) and working folder; run before Run.</summary>
+        /// <summary>A new data folder (XDG_DATA_HOME), working folder and stand-in device state; run before Run.</summary>
         public static void Fresh() {
             Temp = Path.Combine(Path.GetTempPath(), "nordadex-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp); Data = Path.Combine(Temp, "NordadexApkPlayer");
             Messages.Clear(); Reply = DialogResult.OK; OnDialog = Dismiss; Environment.SetEnvironmentVariable("ANDROID_HOME", null);
+            Environment.SetEnvironmentVariable("ANDROID_STANDIN_STATE", Path.Combine(Temp, "state"));
         }
 
         /// <summary>
@@ -106,19 +107,22 @@ namespace CyviTra.Tests {
             w.Write(-1); w.Write(1); w.Write(2); w.Write((ushort)8); w.Write((byte)0); w.Write((byte)3); w.Write(2);
             return ms.ToArray();
         }
-        /// <summary>A copy of the stand-in Android SDK (build/android-sdk) as ANDROID_HOME, with its AVD and a device state of this test's own.</summary>
+        /// <summary>A copy of the stand-in Android SDK (build/android-sdk) as ANDROID_HOME, with its AVD.</summary>
         public static string Sdk() {
-            var sdk = Path.Combine(Temp, "sdk");
-            foreach (var f in Directory.GetFiles(Path.Combine(Repo, "build", "android-sdk"), "*", SearchOption.AllDirectories)) { var to = sdk + f.Substring(Path.Combine(Repo, "build", "android-sdk").Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
-            Environment.SetEnvironmentVariable("ANDROID_HOME", sdk); Environment.SetEnvironmentVariable("ANDROID_AVD_HOME", Path.Combine(sdk, "avd"));
-            Environment.SetEnvironmentVariable("ANDROID_STANDIN_STATE", Path.Combine(Temp, "state")); return sdk;
+            string sdk = Path.Combine(Temp, "sdk"), from = Path.Combine(Repo, "build", "android-sdk");
+            foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) { var to = sdk + f.Substring(from.Length); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to); }
+            Environment.SetEnvironmentVariable("ANDROID_HOME", sdk); Environment.SetEnvironmentVariable("ANDROID_AVD_HOME", Path.Combine(sdk, "avd")); return sdk;
         }
         public static readonly (string, byte[])[] Signed = { ("META-INF/CERT.SF", Text("x")), ("META-INF/CERT.RSA", Text("x")) };
         /// <summary>Ends, by id, every stand-in process that this test started (their command lines name its folder).</summary>
-        public static void EndStandIns() {
-            foreach (var d in Directory.GetDirectories("/proc")) try { int id; if (int.TryParse(Path.GetFileName(d), out id) && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Temp)) Process.GetProcessById(id).Kill(); } catch { }
+        public static void EndStandIns() { foreach (var id in Processes(Temp)) try { Process.GetProcessById(id).Kill(); } catch { } }
+        public static bool Running(string name) { return Processes(Path.Combine(Temp, "sdk", name)).Any(); }
+        /// <summary>Ids of the processes whose command line holds the given text.</summary>
+        static List<int> Processes(string part) {
+            var ids = new List<int>();
+            foreach (var d in Directory.GetDirectories("/proc")) try { int id; if (int.TryParse(Path.GetFileName(d), out id) && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(part)) ids.Add(id); } catch { }
+            return ids;
         }
-        public static bool Running(string name) { return Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Path.Combine(Temp, "sdk", name)); } catch { return false; } }); }
 
         /// <summary>Puts the engine stand-in where PrepareEngine would have extracted the engine.</summary>
         public static void Engine() {
