@@ -32,6 +32,6 @@ namespace CyviTra {
    // clamped to 0..100 because ProgressBar.Value throws outside its range.
    detail.Clear();Progress<SetupProgress> progress=new Progress<SetupProgress>(delegate(SetupProgress p){info.Text=p.Message;bar.Value=Math.Max(0,Math.Min(100,p.Percent));});
    await runtime.Install(plan,progress,cts.Token);finished=true;DialogResult=DialogResult.OK;Close();
-  }catch(OperationCanceledException){finished=true;DialogResult=DialogResult.Cancel;Close();}catch(Exception e){finished=true;info.Text="Kurulum tamamlanamadı.";detail.Text=e.Message+"\r\n\r\nTekrar açtığınızda doğrulanmış bileşenler korunur; yarım indirme destekleniyorsa devam eder.";cancel.Enabled=true;cancel.Text="Kapat";cancel.Click+=delegate{DialogResult=DialogResult.Cancel;Close();};}}
+  }catch(OperationCanceledException)when(cts.IsCancellationRequested){finished=true;DialogResult=DialogResult.Cancel;Close();}catch(Exception e){finished=true;info.Text="Kurulum tamamlanamadı.";detail.Text=e.Message+"\r\n\r\nTekrar açtığınızda doğrulanmış bileşenler korunur; yarım indirme destekleniyorsa devam eder.";cancel.Enabled=true;cancel.Text="Kapat";cancel.Click+=delegate{DialogResult=DialogResult.Cancel;Close();};}}
  }
 }

@@ -20,7 +20,7 @@ namespace CyviTra.Tests {
             Ui.OnDialog = async f => {
                 if (f.Text.StartsWith("Android")) { Ui.Click(f, "Android'i hazırla / aç"); return; }
                 var labels = Ui.All(f).Where(c => c is Label || c is TextBox); Func<string, bool> has = t => Ui.All(f).OfType<Button>().Any(b => b.Text == t);
-                await Ui.Until(() => has("Lisansı kabul et ve kur") || has("Kapat"));
+                await Ui.Until(() => !f.Visible || has("Lisansı kabul et ve kur") || has("Kapat"), 120);
                 if (has("Lisansı kabul et ve kur")) {
                     shown.Add(string.Join("\n", labels.Select(c => c.Text)) + (Directory.Exists(Runtime("cache")) ? "\ndownloaded" : ""));
                     var answer = queue.Dequeue();
@@ -42,12 +42,16 @@ namespace CyviTra.Tests {
 
         [Fact]
         public void SetupCancelledOrClosedIsOfferedAgainThenPreparesDevice() {
-            Answers("cancel", "close", "accept");
+            Answers("cancel", "close", "accept"); var server = File.ReadAllText("/tmp/nordadex-repository.pid").Split(' ')[0];
             Ui.Run(async p => {
+                // A repository that never answers times out: a failure, not a cancel.
+                System.Diagnostics.Process.Start("kill", "-STOP " + server).WaitForExit();
+                try { await Ui.Do(p, "Gelişmiş ayarlar"); } finally { System.Diagnostics.Process.Start("kill", "-CONT " + server).WaitForExit(); }
+                Assert.Contains("Kurulum tamamlanamadı.", shown[0]);
                 for (int i = 1; i <= 3; i++) { await Ui.Do(p, "Gelişmiş ayarlar"); if (i < 3) { Assert.EndsWith("İşlem iptal edildi." + Environment.NewLine, Ui.Log(p)); Assert.False(Directory.Exists(Runtime("sdk"))); } }
                 Assert.Contains("Android hazır", Ui.Status(p)); Assert.Equal("emulator-5580", Ui.Field<ComboBox>(p, "devices").SelectedItem);
             });
-            Assert.Equal(3, shown.Count); Assert.Empty(Directory.GetFiles(Path.Combine(Ui.Temp, "state", "emulator-5580", "packages")));
+            Assert.Equal(4, shown.Count); Assert.Empty(Directory.GetFiles(Path.Combine(Ui.Temp, "state", "emulator-5580", "packages")));
         }
 
         [Fact]
