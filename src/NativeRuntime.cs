@@ -81,7 +81,7 @@ namespace CyviTra
         /// <summary>
         /// The working directory is the pack's folder.
         /// </summary>
-        public Process Start(string pack,string log) { var i=new ProcessStartInfo(Engine,"--main-pack "+Core.Quote(pack)+" --rendering-method gl_compatibility --rendering-driver opengl3 --windowed --log-file "+Core.Quote(log)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Path.GetDirectoryName(pack)}; return Process.Start(i); }
+        public Process Start(string pack,string log) { var psi=new ProcessStartInfo(Engine,"--main-pack "+Core.Quote(pack)+" --rendering-method gl_compatibility --rendering-driver opengl3 --windowed --log-file "+Core.Quote(log)){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Path.GetDirectoryName(pack)}; return Process.Start(psi); }
         /// <summary>
         /// Returns the last 15 lines of the log; any read error, including a missing log, gives a
         /// fixed message instead of an exception.

@@ -108,12 +108,12 @@ namespace CyviTra
             split.Controls.Add(main, 1, 0);
             main.Controls.Add(Label("Oyun kütüphanesi", 24, Color.White));
             status = Label("Bağlantı kontrol ediliyor…", 10, muted); main.Controls.Add(status);
-            var cb = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = panel, Padding = new Padding(10) };
+            var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = panel, Padding = new Padding(10) };
             devices = new ComboBox { Width = 255, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = bg, ForeColor = Color.White, Visible = false };
-            cb.Controls.Add(devices);
-            cb.Controls.Add(Label("Windows motoru EXE'nin içinde — APK seçmeniz yeterli", 10, muted, 495));
-            cb.Controls.Add(Button("İptal", (s, e) => { if (operation != null) operation.Cancel(); }, false, 85));
-            main.Controls.Add(cb);
+            toolbar.Controls.Add(devices);
+            toolbar.Controls.Add(Label("Windows motoru EXE'nin içinde — APK seçmeniz yeterli", 10, muted, 495));
+            toolbar.Controls.Add(Button("İptal", (s, e) => { if (operation != null) operation.Cancel(); }, false, 85));
+            main.Controls.Add(toolbar);
             var search_row = new FlowLayoutPanel { Dock = DockStyle.Fill };
             search = new TextBox { Width = 300, BackColor = panel, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
             search.TextChanged += (s, e) => RenderGames();
@@ -353,8 +353,8 @@ namespace CyviTra
                     if (string.IsNullOrWhiteSpace(name)) { await EnsureRuntime(); await EnsureDevice(); return; }
                     extra = "-avd " + Core.Quote(name);
                 }
-                System.Diagnostics.ProcessStartInfo psi2 = new System.Diagnostics.ProcessStartInfo(cfg.Engine, extra); psi2.UseShellExecute = false; psi2.WorkingDirectory = Path.GetDirectoryName(cfg.Engine);
-                process = System.Diagnostics.Process.Start(psi2); Log("Mevcut Android motoru açılıyor…");
+                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(cfg.Engine, extra); psi.UseShellExecute = false; psi.WorkingDirectory = Path.GetDirectoryName(cfg.Engine);
+                process = System.Diagnostics.Process.Start(psi); Log("Mevcut Android motoru açılıyor…");
             }
             // Deadline is 15 minutes in software mode and 5 otherwise. Each poll is 2 seconds
             // apart and checks for cancellation first.
@@ -439,13 +439,13 @@ namespace CyviTra
             // SW_RESTORE) and brought forward instead of starting a second copy.
             if (nativeGames.TryGetValue(g.Package, out System.Diagnostics.Process existing) && !existing.HasExited)
             { ShowWindow(existing.MainWindowHandle, 9); SetForegroundWindow(existing.MainWindowHandle); Log(g.Name + " zaten açık."); return; }
-            string folder = await PrepareNative(g); string last = Path.Combine(data, g.Package + "-windows.log");
+            string pack = await PrepareNative(g); string gameLog = Path.Combine(data, g.Package + "-windows.log");
             OperationToken.ThrowIfCancellationRequested();
-            System.Diagnostics.Process process = native.Start(folder, last); nativeGames[g.Package] = process;
+            System.Diagnostics.Process process = native.Start(pack, gameLog); nativeGames[g.Package] = process;
             // A 2.5-second grace period; a game that has already exited by then is reported using
             // its log.
             await Task.Delay(2500); process.Refresh();
-            if (process.HasExited) throw new Exception("Oyun Windows motorunda kapandı.\n" + NativeRuntime.ExplainLog(last));
+            if (process.HasExited) throw new Exception("Oyun Windows motorunda kapandı.\n" + NativeRuntime.ExplainLog(gameLog));
             status.Text = "●  " + g.Name + " Windows'ta çalışıyor — Android gerekmedi"; status.ForeColor = Color.LightGreen;
             Log(g.Name + " Windows motorunda açıldı. Oyun penceresine geçebilirsiniz.");
         }
@@ -482,7 +482,7 @@ namespace CyviTra
         { if (busy) return; using (Form f = new Form { Text = "Android bağlantısı ve kurulum", Size = new Size(800, 590), StartPosition = FormStartPosition.CenterParent, BackColor = bg, ForeColor = Color.White, Font = this.Font, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog })
             { var grid = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 3, RowCount = 8 }; grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 155)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90)); f.Controls.Add(grid);
               var notice = Label("NordadexKuleleri ve uyumlu Godot 4.7 oyunları için bu ayarları değiştirmeyin: Windows motoru EXE'ye dahildir. Diğer APK'lar için Android emülatörü ve BIOS sanallaştırması gerekir. Android dosyaları yalnızca gerektiğinde indirilir.", 10, muted); grid.Controls.Add(notice, 0, 0); grid.SetColumnSpan(notice, 3); grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 110));
-              var tbAdb = SettingRow(grid, 1, "ADB dosyası", cfg.Adb, true); var tbEngine = SettingRow(grid, 2, "Emülatör dosyası", cfg.Engine, true); var tbAvd = SettingRow(grid, 3, "Sanal cihaz adı", cfg.Avd, false); var tbAdb2 = SettingRow(grid, 4, "Yerel ADB adresi", cfg.Endpoint, false);
+              var tbAdb = SettingRow(grid, 1, "ADB dosyası", cfg.Adb, true); var tbEngine = SettingRow(grid, 2, "Emülatör dosyası", cfg.Engine, true); var tbAvd = SettingRow(grid, 3, "Sanal cihaz adı", cfg.Avd, false); var tbEndpoint = SettingRow(grid, 4, "Yerel ADB adresi", cfg.Endpoint, false);
               var note = Label("Emulator.exe için cihaz adını boş bırakırsanız ilk sanal cihaz açılır. Diğer motorlarda kendi ayarlarından ADB'yi etkinleştirin. Adres yalnızca yerel bilgisayara bağlanır.", 9, muted); grid.Controls.Add(note, 0, 5); grid.SetColumnSpan(note, 3); grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 70));
               grid.Controls.Add(Button("Windows hızlandırmasını hazırla", (s, e) => EnableHypervisor(), false, 285), 0, 6); grid.SetColumnSpan(grid.GetControlFromPosition(0,6), 2);
               var rowButtons = new FlowLayoutPanel { Dock = DockStyle.Fill };
@@ -493,7 +493,7 @@ namespace CyviTra
               // Empty tool paths are allowed. Non-empty ones must be existing .exe files, and the
               // endpoint must be a loopback address with a port, the same pattern Connect
               // enforces.
-              var save = Button("Kaydet", (s, e) => { if (!string.IsNullOrWhiteSpace(tbAdb.Text) && (!File.Exists(tbAdb.Text) || !tbAdb.Text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("Geçerli bir adb.exe dosyası seçin."); return; } if (!string.IsNullOrWhiteSpace(tbEngine.Text) && (!File.Exists(tbEngine.Text) || !tbEngine.Text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("Geçerli bir emülatör .exe dosyası seçin."); return; } if (!Regex.IsMatch(tbAdb2.Text, "^127\\.0\\.0\\.1:[0-9]{2,5}$")) { MessageBox.Show("Adres örneği: 127.0.0.1:5555"); return; } cfg.Adb = tbAdb.Text; cfg.Engine = tbEngine.Text; cfg.Avd = tbAvd.Text; cfg.Endpoint = tbAdb2.Text; cfg.SoftwareMode = false; Save(); f.Close(); }, true, 90); grid.Controls.Add(save, 2, 6);
+              var save = Button("Kaydet", (s, e) => { if (!string.IsNullOrWhiteSpace(tbAdb.Text) && (!File.Exists(tbAdb.Text) || !tbAdb.Text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("Geçerli bir adb.exe dosyası seçin."); return; } if (!string.IsNullOrWhiteSpace(tbEngine.Text) && (!File.Exists(tbEngine.Text) || !tbEngine.Text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("Geçerli bir emülatör .exe dosyası seçin."); return; } if (!Regex.IsMatch(tbEndpoint.Text, "^127\\.0\\.0\\.1:[0-9]{2,5}$")) { MessageBox.Show("Adres örneği: 127.0.0.1:5555"); return; } cfg.Adb = tbAdb.Text; cfg.Engine = tbEngine.Text; cfg.Avd = tbAvd.Text; cfg.Endpoint = tbEndpoint.Text; cfg.SoftwareMode = false; Save(); f.Close(); }, true, 90); grid.Controls.Add(save, 2, 6);
               f.ShowDialog(this); } }
 
         void ShowGodotLicense()
@@ -584,14 +584,14 @@ namespace CyviTra
             {
                 try
                 {
-                    var data = (CopyData)Marshal.PtrToStructure(m.LParam, typeof(CopyData));
-                    if ((long)data.Id == 0x5654414E && data.Size > 0 && data.Size < 1048576)
+                    var payload = (CopyData)Marshal.PtrToStructure(m.LParam, typeof(CopyData));
+                    if ((long)payload.Id == 0x5654414E && payload.Size > 0 && payload.Size < 1048576)
                     {
                         // Size is in bytes including the terminator, so Size / 2 gives UTF-16
                         // chars; trailing NULs are trimmed before the JSON is parsed. Example: a
                         // 10-char JSON string arrives as Size 22, read as 11 chars, then trimmed
                         // to 10.
-                        string json = Marshal.PtrToStringUni(data.Data, data.Size / 2).TrimEnd('\0');
+                        string json = Marshal.PtrToStringUni(payload.Data, payload.Size / 2).TrimEnd('\0');
                         QueueFiles(new JavaScriptSerializer().Deserialize<string[]>(json));
                         // Returning 1 in m.Result tells the sender the files were accepted;
                         // base.WndProc is skipped for this message.
