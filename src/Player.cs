@@ -91,7 +91,7 @@ namespace CyviTra
             // The embedded logo resource takes priority; the assets file is used only when the
             // resource is absent. The image is copied into a Bitmap so the stream can be closed.
             using (var res = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("nordadex.logo"))
-                if (res != null) using (var img = Image.FromStream(res)) { hero.Image = (Image)new Bitmap(img); }
+                if (res != null) using (var img = Image.FromStream(res)) { hero.Image = new Bitmap(img); }
                 else if (File.Exists(logo)) hero.Image = Image.FromFile(logo);
             if (hero.Image != null) using (var icon = new Bitmap(hero.Image, 64, 64)) { Icon = Icon.FromHandle(icon.GetHicon()); }
             side.Controls.Add(hero);
@@ -305,7 +305,7 @@ namespace CyviTra
             // The firmware check applies only when the bundled emulator will be used (no engine
             // configured, or the engine is the bundled one). A null result, meaning unknown, does
             // not block.
-            if (!File.Exists(cfg.Engine) || string.Equals(cfg.Engine, runtime.Emulator, StringComparison.OrdinalIgnoreCase)) { bool? firmware = FirmwareVirtualization(); if (firmware == false) throw new Exception("Bu APK için Android emülatörü gerekiyor. Bilgisayarın BIOS sanallaştırması kapalı. BIOS'ta SVM / AMD-V / Intel VT-x seçeneğini açın; ardından tekrar deneyin.\n\nNordadexKuleleri gibi desteklenen Godot 4.7 oyunları ise APK aç ve oyna ile Windows modunda çalışır.\n\nÖnceki sürümdeki kararsız yazılım emülasyonu bu sürümde kullanılmaz."); }
+            if (!File.Exists(cfg.Engine) || string.Equals(cfg.Engine, runtime.Emulator, StringComparison.OrdinalIgnoreCase)) { if (FirmwareVirtualization() == false) throw new Exception("Bu APK için Android emülatörü gerekiyor. Bilgisayarın BIOS sanallaştırması kapalı. BIOS'ta SVM / AMD-V / Intel VT-x seçeneğini açın; ardından tekrar deneyin.\n\nNordadexKuleleri gibi desteklenen Godot 4.7 oyunları ise APK aç ve oyna ile Windows modunda çalışır.\n\nÖnceki sürümdeki kararsız yazılım emülasyonu bu sürümde kullanılmaz."); }
             if (!File.Exists(cfg.Engine) || !File.Exists(cfg.Adb)) await EnsureRuntime();
             // When the engine is the bundled emulator it gets a fixed AVD, port 5580 and logged
             // output. The device search below then accepts only emulator-5580, while any other
@@ -320,7 +320,7 @@ namespace CyviTra
                 var virtualization = await Core.Run(runtime.Emulator, "-accel-check", 30000);
                 if (virtualization.Code != 0)
                 {
-                    bool? firmwareNow = FirmwareVirtualization(); if (firmwareNow == false) throw new Exception("Android için BIOS sanallaştırmasını açmanız gerekiyor.");
+                    if (FirmwareVirtualization() == false) throw new Exception("Android için BIOS sanallaştırmasını açmanız gerekiyor.");
                     // PrepareHypervisor returning true means a restart is still needed, so this
                     // too ends the operation with an error telling the user to reboot.
                     status.Text = "●  Windows hızlandırması hazırlanıyor…"; if (await PrepareHypervisor()) throw new Exception("Windows sanallaştırma bileşeni hazırlandı. Çalışmanızı kaydedip bilgisayarı yeniden başlatın; sonra APK'yı yeniden açın.");
@@ -383,14 +383,14 @@ namespace CyviTra
         {
             // Boot is treated as done only when getprop prints exactly "1". Failures and empty
             // output keep polling until the deadline.
-            DateTime end = DateTime.UtcNow.AddMinutes(cfg.SoftwareMode ? 15 : 5); string shell = Target(); Result r = null;
+            DateTime end = DateTime.UtcNow.AddMinutes(cfg.SoftwareMode ? 15 : 5); string shell = Target();
             while (DateTime.UtcNow < end)
             {
                 OperationToken.ThrowIfCancellationRequested();
                 // The process is checked only when it is the bundled emulator; a null process
                 // means the device was already running.
                 if (process != null && string.Equals(cfg.Engine, runtime.Emulator, StringComparison.OrdinalIgnoreCase) && process.HasExited) throw new Exception("Android motoru açılış sırasında kapandı. android-engine.log dosyasını inceleyin.");
-                r = await Adb(shell + "shell getprop sys.boot_completed", 15000);
+                var r = await Adb(shell + "shell getprop sys.boot_completed", 15000);
                 if (r.Code == 0 && r.Text.Trim() == "1") { status.Text = "●  Android hazır — otomatik kurulum etkin"; status.ForeColor = Color.LightGreen; return; }
                 status.Text = "●  Android hazırlanıyor — işlem otomatik devam edecek…";
                 await Task.Delay(2000, OperationToken);
@@ -533,8 +533,7 @@ namespace CyviTra
 
         async void EnableHypervisor()
         {
-            bool? firmware = FirmwareVirtualization();
-            if (firmware == false)
+            if (FirmwareVirtualization() == false)
             { MessageBox.Show(this, "BIOS'ta sanallaştırma kapalı. Önce bilgisayarınızı yeniden başlatıp BIOS menüsünde SVM / AMD-V / Intel VT-x seçeneğini açın. Program bu BIOS ayarını değiştiremez.", "BIOS ayarı gerekli"); return; }
             await Guard(async () => { bool ok = await PrepareHypervisor(); MessageBox.Show(this, ok ? "Windows hızlandırması hazırlandı. Çalışmanızı kaydedip bilgisayarı yeniden başlatın." : "Windows bileşeni etkinleştirilemedi. İşlem kaydını kontrol edin.", "Windows hızlandırması"); });
         }
@@ -585,7 +584,7 @@ namespace CyviTra
                 try
                 {
                     var payload = (CopyData)Marshal.PtrToStructure(m.LParam, typeof(CopyData));
-                    if ((long)payload.Id == 0x5654414E && payload.Size > 0 && payload.Size < 1048576)
+                    if (payload.Id == 0x5654414E && payload.Size > 0 && payload.Size < 1048576)
                     {
                         // Size is in bytes including the terminator, so Size / 2 gives UTF-16
                         // chars; trailing NULs are trimmed before the JSON is parsed. Example: a
