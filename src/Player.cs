@@ -153,7 +153,7 @@ namespace CyviTra
             // A ready bundled runtime always overrides the configured adb and emulator paths and
             // fixes the AVD name. Otherwise the lookup falls back to SDK, PATH and known install
             // locations only when the configured file is missing.
-            if (runtime.Ready) { cfg.Adb = runtime.Adb; cfg.Engine = runtime.Emulator; cfg.Avd = "NORDADEX_Android_11"; }
+            if (runtime.Ready) { cfg.Adb = runtime.Adb; cfg.Engine = runtime.Emulator; cfg.Avd = RuntimeSetup.AvdName; }
             if (!File.Exists(cfg.Adb)) foreach (var c in new[] { Path.Combine(sdk, "platform-tools", "adb.exe"), FindOnPath("adb.exe"), @"C:\Program Files\BlueStacks_nxt\HD-Adb.exe" })
                     if (File.Exists(c)) { cfg.Adb = c; break; }
             if (!File.Exists(cfg.Engine)) foreach (var c in new[] { Path.Combine(sdk, "emulator", "emulator.exe"), @"C:\Program Files\BlueStacks_nxt\HD-Player.exe", @"C:\LDPlayer\LDPlayer9\dnplayer.exe" })
@@ -327,7 +327,7 @@ namespace CyviTra
                     throw new Exception("Windows Android hızlandırması hazır değil. Gelişmiş ayarlardan Windows hızlandırmasını hazırlayın.");
                 }
                 cfg.SoftwareMode = false;
-                string extra = "-avd NORDADEX_Android_11 -port 5580 -no-snapshot -no-boot-anim -gpu swiftshader -feature -Vulkan -no-metrics -accel on";
+                string extra = "-avd " + RuntimeSetup.AvdName + " -port 5580 -no-snapshot -no-boot-anim -gpu swiftshader -feature -Vulkan -no-metrics -accel on";
                 var psi = runtime.StartInfo(extra);
                 psi.EnvironmentVariables["QT_OPENGL"] = "desktop";
                 psi.EnvironmentVariables["QT_QUICK_BACKEND"] = "software";
